@@ -249,7 +249,7 @@ namespace AutoClearDealsMod
         {
             try
             {
-                ModManagerPhoneApp.ModSettingsEvents.OnPhonePreferencesSaved += HandleModManagerSave;
+                ModSettingsEvents.OnPhonePreferencesSaved += HandleModManagerSave;
                 LoggerInstance.Msg("Subscribed to Mod Manager's ManagerPreferencesSaved event.");
             }
             catch (System.TypeLoadException)
@@ -267,7 +267,7 @@ namespace AutoClearDealsMod
         {
             try
             {
-                ModManagerPhoneApp.ModSettingsEvents.OnPhonePreferencesSaved -= HandleModManagerSave;
+                ModSettingsEvents.OnPhonePreferencesSaved -= HandleModManagerSave;
                 LoggerInstance.Msg("Unsubscribed from Mod Manager's ManagerPreferencesSaved event.");
             }
             catch (System.TypeLoadException)
@@ -566,7 +566,7 @@ namespace AutoClearDealsMod
                 if (headerTransform == null) { Melon<Core>.Logger.Warning("Messages Header not found."); return; }
 
                 if (_messagesAppComponent == null) {
-                    try { _messagesAppComponent = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.UI.Phone.Messages.MessagesApp>.Instance; } 
+                    try { _messagesAppComponent = PlayerSingleton<MessagesApp>.Instance; } 
                     catch { /* MessagesApp not ready */ }
                 }
 
