@@ -596,7 +596,7 @@ namespace AutoClearDealsMod
                     toggleAnchorMin = new Vector2(1f, 1f);
                     toggleAnchorMax = new Vector2(1f, 1f);
                     togglePivot = new Vector2(0.5f, 0.5f);
-                    currentToggleAnchoredPosition = new Vector2(-80f, -50f);
+                    currentToggleAnchoredPosition = new Vector2(-ButtonSize, -50f);
                 }
                 else
                 {
