@@ -465,7 +465,6 @@ namespace AutoClearDealsMod
 
                 string title = Info.Name ?? string.Empty;
                 string subtitle = $"v{Info.Version} Loaded";
-                // Slightly longer duration
                 float duration = 8f;
                 bool sound = true;
                 Sprite icon = _clearOffIcon;
@@ -518,7 +517,7 @@ namespace AutoClearDealsMod
         #region UI Handling
         private void TryAddButtons()
         {
-            EnsureSpritesAreLoaded(); // <-- CHECK SPRITES HERE BEFORE CREATING UI
+            EnsureSpritesAreLoaded();
             GameObject playerRootObject = FindPlayerRootObject();
             if (playerRootObject != null)
             {
@@ -738,7 +737,6 @@ namespace AutoClearDealsMod
                      SendSimpleNotification("Error", "Cannot access messages app.", 5f, true); return;
                  }
 
-                // --- START CORRECT IL2CPP LIST ACCESS ---
                 Il2CppSystem.Collections.Generic.List<MSGConversation> il2cppUnreadList = _messagesAppComponent.unreadConversations;
                 if (il2cppUnreadList == null || il2cppUnreadList.Count == 0) {
                     Melon<Core>.Logger.Msg("MarkAllRead: No unread conversations found.");
@@ -757,7 +755,6 @@ namespace AutoClearDealsMod
                     Melon<Core>.Logger.Msg("MarkAllRead: No valid unread conversations after filtering.");
                     return;
                 }
-                // --- END CORRECT IL2CPP LIST ACCESS ---
                 
                 Melon<Core>.Logger.Msg($"MarkAllRead: Found {csharpUnreadList.Count} unread conversations. Marking...");
                 int markedCount = 0;
